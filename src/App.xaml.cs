@@ -84,6 +84,18 @@ public partial class App : Application
                 }
             }
 
+            // Stub mode replaces the provider with settings read from a file. A following value
+            // that does not start with "-" is the stub file and is consumed.
+            if (arguments[i] == "-s" || arguments[i] == "-stub")
+            {
+                stub = true;
+                if (i + 1 < arguments.Length && !arguments[i + 1].StartsWith("-"))
+                {
+                    stubFile = arguments[i + 1];
+                    ++i;
+                }
+            }
+
             // Either crash branch takes the value that comes before its flag. For example,
             // "game.exe --crash-detected" gives crashDetected "game.exe". A value beginning with
             // "-" is never taken.
@@ -157,7 +169,7 @@ public partial class App : Application
             _ = builder.SetMinimumLevel(level);
         });
         timeStamps.AddTimestamp("Finished AddLogging");
-        _ = services.AddSingleton<AppExceptionHandler>();
+        _ = services.AddSingleton<UnhandledExceptionHandler>();
 
         timeStamps.AddTimestamp("Creating DataModel");
         _ = services.AddSingleton<IUpdateableDataModel, DataModel>();
@@ -212,7 +224,7 @@ public partial class App : Application
         timeStamps.AddTimestamp("Init Theme");
         InjectionSource.Resolver = type => _serviceProvider.GetService(type);
         // add global exception handling
-        AppDomain.CurrentDomain.UnhandledException += _serviceProvider.GetService<AppExceptionHandler>().UnhandledException;
+        AppDomain.CurrentDomain.UnhandledException += _serviceProvider.GetService<UnhandledExceptionHandler>().UnhandledException;
         // startup the main UI including the view model
         timeStamps.AddTimestamp("Create main window");
         // Resolving MainWindow creates it here, and the IPC handler below needs the instance. If
@@ -289,7 +301,7 @@ public partial class App : Application
 
         // show main UI
         Current.MainWindow.Show();
-        _ = _serviceProvider.GetService<ApplicationOptimizationViewModel>().ShowUpdateAvailableIfNecessary();
+        _serviceProvider.GetService<ApplicationOptimizationViewModel>().ShowUpdateAvailableIfNecessary();
 
         // Register CloudVersion event only after UI is shown and user consent handled
         if (!providerWrapper.FailedToConnectToIpf)

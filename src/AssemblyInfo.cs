@@ -34,3 +34,6 @@ using System.Windows;
 
 [assembly: AssemblyVersion("9.1.10011.2963")]
 [assembly: AssemblyFileVersion("9.1.10011.2963")]
+
+// The tests reach the program's internal models and view models.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ApplicationOptimization.Tests")]

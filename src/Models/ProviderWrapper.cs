@@ -476,7 +476,7 @@ namespace ApplicationOptimization.Models
                         {
                             //override the variables for ApoEnabled as 'Enabled'
                             string SettingypePropertyOverride = "Enabled";
-                            string pathOverride = PROVIDER_PATH + "." + OPTIMIZED_APPS_SECTION_NAME + "." + applicationKey + "." + SettingypePropertyOverride;
+                            string pathOverride = PROVIDER_PATH + "." + OPTIMIZED_APPS_SECTION_NAME + "." + keyCopy + "." + SettingypePropertyOverride;
                             result = SetSettingBool(pathOverride, value, out returnValue);
                         }
                         else

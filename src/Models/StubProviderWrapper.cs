@@ -27,9 +27,9 @@ namespace ApplicationOptimization.Models
         /// </summary>
         private Task _togglerThread;
 
-        public StubProviderWrapper(IUpdateableDataModel data, StubSettings settings, ILogger<StubProviderWrapper> logger)
+        public StubProviderWrapper(IUpdateableDataModel dataModel, StubSettings settings, ILogger<StubProviderWrapper> logger)
         {
-            _data = data;
+            _data = dataModel;
             _settings = settings;
             
             // Collects only the apps that come from the detection lists. The full table below

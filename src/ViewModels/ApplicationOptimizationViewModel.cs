@@ -68,11 +68,11 @@ namespace ApplicationOptimization.ViewModels
         private MainWindowViewModel _mainWindowVm;
 
         public ApplicationOptimizationErrorState _errorState = new ApplicationOptimizationErrorState();
-        private bool _suppressUserNotification = Settings.Default.SuppressUserNotification;
+        private bool _suppressUserNotification = Properties.Settings.Default.SuppressUserNotification;
         /// <summary>
         /// Read once at construction. Later changes to the setting are not seen by this instance.
         /// </summary>
-        private bool _suppressUpdateAvailableNotification = Settings.Default.SuppressUpdateAvailableNotification;
+        private bool _suppressUpdateAvailableNotification = Properties.Settings.Default.SuppressUpdateAvailableNotification;
         private SpecialSection _policyModificationSection = new SpecialSection();
         private ExclusiveExecutor _exclusiveExecutor = new ExclusiveExecutor();
         /// <summary>
@@ -634,13 +634,13 @@ namespace ApplicationOptimization.ViewModels
         }
 
         /// <summary>
-        /// Runs only when the restart prompt returns MessageBoxResult.None; any other result leaves
+        /// Runs only when the restart prompt returns SetSettingResult.Success; any other result leaves
         /// everything unchanged. The policy section is held while writing, so settings-changed
         /// refreshes are skipped until it ends.
         /// </summary>
         private async Task ToggleGlobalEnabledAsync()
         {
-            if (_userMessaging.NotifyUserAboutRequiredRestart() == MessageBoxResult.None)
+            if (_userMessaging.NotifyUserAboutRequiredRestart() == SetSettingResult.Success)
             {
                 System.Windows.Input.Mouse.OverrideCursor = Cursors.Wait;
                 using (_policyModificationSection.Enter())
@@ -684,7 +684,7 @@ namespace ApplicationOptimization.ViewModels
             if (this.__AdvancedMode != null)
             {
                 _logger.LogInformation("__AdvancedMode is not null");
-                if (_userMessaging.NotifyUserAboutRequiredRestart() == MessageBoxResult.None)
+                if (_userMessaging.NotifyUserAboutRequiredRestart() == SetSettingResult.Success)
                 {
                     System.Windows.Input.Mouse.OverrideCursor = Cursors.Wait;
                     using (_policyModificationSection.Enter())
@@ -917,14 +917,14 @@ namespace ApplicationOptimization.ViewModels
 
         /// <summary>
         /// A null request only records the mixed state and touches no application. True or false
-        /// runs the set-all, but only when the restart prompt returns MessageBoxResult.None. If the
+        /// runs the set-all, but only when the restart prompt returns SetSettingResult.Success. If the
         /// requested value already equals the current state, nothing happens.
         /// </summary>
         private void DoSetAllApplicationSettings(ExclusiveExecutor executor, bool? allSelected)
         {
             try
             {
-                if (this.__AllSelected != allSelected && _userMessaging.NotifyUserAboutRequiredRestart() == MessageBoxResult.None )
+                if (this.__AllSelected != allSelected && _userMessaging.NotifyUserAboutRequiredRestart() == SetSettingResult.Success )
                 {
                     this.IsAllToggleProcessing = true;
                     if (allSelected != null)

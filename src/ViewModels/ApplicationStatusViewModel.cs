@@ -86,11 +86,11 @@ namespace ApplicationOptimization.ViewModels
 			{
 				// Setting runs only for a real change the user confirms; declining leaves
 				// __Selected untouched, so the bound control reads the old value back.
-				if (__Selected != value && _userMessaging.NotifyUserAboutRequiredRestart() == UserMessageResult.Proceed)
+				if (__Selected != value && _userMessaging.NotifyUserAboutRequiredRestart() == SetSettingResult.Success)
 				{
 					// Fire-and-forget: the setter cannot await, so the result and any failure are
 					// handled inside SetApplicationSettingAsync.
-					SetApplicationSettingAsync(value, ApplicationSettingType.Enabled).ConfigureAwait(false);
+					SetApplicationSettingAsync(value, ApplicationSettingType.ApoEnabled).ConfigureAwait(false);
 				}
 			}
 		}
@@ -99,7 +99,7 @@ namespace ApplicationOptimization.ViewModels
 		{
 			// Enabled writes equal to the current selection return Success without touching the
 			// provider, the cursor or the section.
-			if (type == ApplicationSettingType.Enabled && value == __Selected) return SetSettingResult.Success; //Redundant, avoid possibly-expedition
+			if (type == ApplicationSettingType.ApoEnabled && value == __Selected) return SetSettingResult.Success; //Redundant, avoid possibly-expedition
 
 			Mouse.OverrideCursor = Cursors.Wait;
 			using (_dataModificationSection.Enter())

@@ -1,0 +1,11 @@
+namespace ApplicationOptimization.Models.Interfaces
+{
+    /// <summary>
+    /// The answer to the licence agreement.
+    /// </summary>
+    public enum UserChoice
+    {
+        Accept,
+        Cancel
+    }
+}

@@ -1,0 +1,12 @@
+namespace ApplicationOptimization.Views.Modals
+{
+    /// <summary>
+    /// The answer given in the thread boost crash notice.
+    /// </summary>
+    public enum IbtCrashNotificationResult
+    {
+        Yes,
+        No,
+        NoDontShowAgain
+    }
+}
