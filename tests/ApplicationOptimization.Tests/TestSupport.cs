@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Resources;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using ApplicationOptimization.Models;
 using ApplicationOptimization.Models.Interfaces;
@@ -14,6 +17,22 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ApplicationOptimization.Tests;
+
+/// <summary>
+/// The program's assembly carries WPF's ThemeInfo attribute, and a ResourceManager reads every
+/// attribute of its assembly, which cannot resolve where WPF is absent. The tests therefore read
+/// the program's own Resources.resx, compiled into this assembly, through the same Resources
+/// class.
+/// </summary>
+internal static class ResourcesOnLinux
+{
+    [ModuleInitializer]
+    internal static void UseTheProgramStrings()
+    {
+        typeof(Properties.Resources).GetField("resourceMan", BindingFlags.NonPublic | BindingFlags.Static)!
+            .SetValue(null, new ResourceManager("ApplicationOptimization.Properties.Resources", typeof(ResourcesOnLinux).Assembly));
+    }
+}
 
 /// <summary>
 /// The program's classes joined as App joins them in stub mode, from a stub file written here.
