@@ -59,7 +59,7 @@ public class OptionsTests
     [Fact]
     public void TraceAgentWithoutItsNativeLibrary()
     {
-        new StubApp();
+        Properties.Settings.Default.Reset();
         var service = new TraceAgentConsentService();
 
         Assert.Equal(BtSdkErrorCode.Trace_Unavailable, service.GetConsent(out var consent));
