@@ -241,15 +241,7 @@ public class ClientApiJson : IDisposable
     // JSONPath wildcard.
     private JToken Walk(string path, string[] names, int count)
     {
-        JToken current = _root;
-        for (int i = 0; i < count; i++)
-        {
-            if (current is not JObject obj || !obj.TryGetValue(names[i], out current))
-            {
-                throw new IpfException("Path '" + path + "' not found.");
-            }
-        }
-        return current;
+        return Lookup(_root, names[..count]) ?? throw new IpfException("Path '" + path + "' not found.");
     }
 
     private static string[] Split(string path)
