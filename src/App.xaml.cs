@@ -156,6 +156,12 @@ public partial class App : Application
 
         timeStamps.AddTimestamp("Finished Mutex");
         Logger? serilogger = ConfigureSerilog(level);
+        if (serilogger == null)
+        {
+            // A linked profile or log directory could not be replaced, and Shutdown was asked for.
+            return;
+        }
+
         timeStamps.AddTimestamp("Finished Serilog Configuration");
         // build other dependency injection services
         var services = new ServiceCollection();
@@ -352,7 +358,7 @@ public partial class App : Application
         // Stays empty when the key or the "Args" value is missing. The method then returns false
         // and the caller keeps the empty command line.
         regArgs = new string[0];
-        RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ExampleVendor\ApplicationOptimization");
+        using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ExampleVendor\ApplicationOptimization");
         if (key is not null)
         {
             // Split on single spaces with no quoting, so a value containing spaces is broken up.
@@ -376,7 +382,7 @@ public partial class App : Application
     /// Configures the application to use Serilog for logging
     /// </summary>
     /// <param name="level">The target logging level</param>
-    /// <returns>The serilog logger</returns>
+    /// <returns>The serilog logger, or null when a linked directory could not be replaced</returns>
     private static Logger? ConfigureSerilog(LogLevel level)
     {
         // Remove the symlink if it exists
@@ -384,11 +390,17 @@ public partial class App : Application
         // The parent is checked before the log directory inside it. A linked directory is replaced
         // by a real empty one before the log file is opened, so logs are not written through the
         // link.
-        RemoveSymlink(profileDirectory);
+        if (!RemoveSymlink(profileDirectory))
+        {
+            return null;
+        }
 
         // Remove the symlink in logdirectory (if it exists)
         string logDirectory = System.IO.Path.Combine(profileDirectory, "ApplicationOptimization");
-        RemoveSymlink(logDirectory);
+        if (!RemoveSymlink(logDirectory))
+        {
+            return null;
+        }
 
         // Configure Serilog
         string path = Path.Combine(logDirectory, "gui.log");
@@ -451,7 +463,8 @@ public partial class App : Application
     /// Deletes a symlink if the directory exists and is indeed a symlink
     /// </summary>
     /// <param name="logDirectory">The directory to test</param>
-    private static void RemoveSymlink(string logDirectory)
+    /// <returns>False when the link could not be replaced; the application is then shut down</returns>
+    private static bool RemoveSymlink(string logDirectory)
     {
         // Remove symlink if it exists
         if (IsDirectorySymlink(logDirectory))
@@ -466,8 +479,11 @@ public partial class App : Application
             {
                 MessageBox.Show(string.Format(ApplicationOptimization.Properties.Resources.CouldNotStartMessage, logDirectory));
                 Current.Shutdown();
+                return false;
             }
         }
+
+        return true;
     }
 
     private void Application_Exit(object sender, ExitEventArgs e)

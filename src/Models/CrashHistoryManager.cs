@@ -74,8 +74,7 @@ public class CrashHistoryManager : ICrashHistoryManager
     }
 
     /// <summary>
-    /// Load, update and Save each take the lock separately, so two concurrent calls can both read
-    /// the same count and one increment is lost.
+    /// Adds one to the name's count, starting a new entry at 1.
     /// </summary>
     public void RecordCrash(string gameName)
     {
@@ -85,29 +84,33 @@ public class CrashHistoryManager : ICrashHistoryManager
             return;
         }
 
-        try
+        // The whole load, update and save holds the lock, so a concurrent call sees this count.
+        lock (_lock)
         {
-            var store = Load();
-            // Names match case-insensitively, so "Game.exe" and "game.exe" share one entry.
-            var entry = store.crashes.FirstOrDefault(x => string.Equals(x.gameName, gameName, StringComparison.OrdinalIgnoreCase));
-            if (entry == null)
+            try
             {
-                // A new entry starts at 1 because it records the current crash; a second crash for
-                // the same name makes it 2.
-                entry = new CrashEntry { gameName = gameName, crashCount = 1 };
-                store.crashes.Add(entry);
-                _logger?.LogInformation("Recorded first crash for: {GameName}", gameName);
+                var store = Load();
+                // Names match case-insensitively, so "Game.exe" and "game.exe" share one entry.
+                var entry = store.crashes.FirstOrDefault(x => string.Equals(x.gameName, gameName, StringComparison.OrdinalIgnoreCase));
+                if (entry == null)
+                {
+                    // A new entry starts at 1 because it records the current crash; a second crash for
+                    // the same name makes it 2.
+                    entry = new CrashEntry { gameName = gameName, crashCount = 1 };
+                    store.crashes.Add(entry);
+                    _logger?.LogInformation("Recorded first crash for: {GameName}", gameName);
+                }
+                else
+                {
+                    entry.crashCount++;
+                    _logger?.LogInformation("Recorded crash for: {GameName}, total count: {Count}", gameName, entry.crashCount);
+                }
+                Save(store);
             }
-            else
+            catch (Exception ex)
             {
-                entry.crashCount++;
-                _logger?.LogInformation("Recorded crash for: {GameName}, total count: {Count}", gameName, entry.crashCount);
+                _logger?.LogError(ex, "Failed to record crash for {GameName}", gameName);
             }
-            Save(store);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogError(ex, "Failed to record crash for {GameName}", gameName);
         }
     }
 

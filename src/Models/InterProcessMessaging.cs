@@ -345,8 +345,8 @@ namespace ApplicationOptimization.Models
 
                 // Throws ArgumentException if the process has exited; the outer catch then returns
                 // Unknown.
-                var maybeSender = Process.GetProcessById((int)processId);
-                var current = Process.GetCurrentProcess();
+                using var maybeSender = Process.GetProcessById((int)processId);
+                using var current = Process.GetCurrentProcess();
 
                 // Reading MainModule or querying WMI can fail for other processes, so this block
                 // only logs and never affects the result.

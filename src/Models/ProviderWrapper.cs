@@ -406,7 +406,8 @@ namespace ApplicationOptimization.Models
                             return ConnectionStatus.Offline;
                     }
                 }
-                catch (Ipf.IpfException)
+                // Also catches the null provider handle left by a failed connection.
+                catch (Exception)
                 {
                     _log.LogError("Failed to connect to IPF to get status.");
                     _failedToConnectToIpf = true;
@@ -426,7 +427,7 @@ namespace ApplicationOptimization.Models
                 {
                     return Ipf_GetValue("Platform.SOC.Info.BrandString").ToString();
                 }
-                catch(Ipf.IpfException)
+                catch(Exception)
                 {
                     _log.LogError("Failed to read brand string");
                     return "";

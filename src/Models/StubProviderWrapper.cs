@@ -560,7 +560,8 @@ namespace ApplicationOptimization.Models
 
         /// <summary>
         /// Each wait lasts the configured number of seconds and is followed by one status step. A
-        /// Connected status becomes Offline, and an Offline status becomes Online.
+        /// Connected or Online status becomes Offline, and an Offline status becomes Online, so a
+        /// status that starts Connected, Online or Offline keeps toggling.
         /// </summary>
         private async Task ToggleConnectionStatusAsync(int seconds)
         {
@@ -571,9 +572,9 @@ namespace ApplicationOptimization.Models
                 // 2147483 seconds overflows. The exception is then held in the stored task rather
                 // than thrown to the constructor.
                 await Task.Delay(checked(seconds * 1000));
-                // Only Connected and Offline are switched here. Status is then pushed to the data
-                // model on every tick, whether or not it changed.
-                if ( Status == ConnectionStatus.Connected )
+                // Other statuses are left as they are. Status is then pushed to the data model on
+                // every tick, whether or not it changed.
+                if ( Status == ConnectionStatus.Connected || Status == ConnectionStatus.Online )
                 {
                     Status = ConnectionStatus.Offline;
                 } else if ( Status == ConnectionStatus.Offline ) {

@@ -35,12 +35,11 @@ namespace ApplicationOptimization.Models
                 // Use Task.Run to add timeout and prevent hanging
                 var task = Task.Run(() => SystemCheckCliNative.GetInstalledDttInfo_C());
                 // If the call takes longer than 3 seconds, the native call keeps running in the
-                // background; only the wait stops. Exceptions from the task come out of Wait
-                // wrapped in an AggregateException, so only the general catch below handles them
-                // for this call.
-                if (task.Wait(TimeSpan.FromSeconds(3))) // 3 second timeout
+                // background; only the wait stops. WaitAny does not throw for a faulted task, and
+                // GetResult throws the task's own exception, so the specific catches below match.
+                if (Task.WaitAny(new Task[] { task }, TimeSpan.FromSeconds(3)) == 0) // 3 second timeout
                 {
-                    result.Version = task.Result;
+                    result.Version = task.GetAwaiter().GetResult();
                     if (result.Version.major == 0 && result.Version.minor == 0 && result.Version.revision == 0 && result.Version.build == 0) // Assume not installed
                     {
                         result.Exists = false;

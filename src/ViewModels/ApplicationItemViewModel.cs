@@ -200,10 +200,18 @@ namespace ApplicationOptimization.ViewModels
             {
                 // The setting call runs on a thread-pool thread. This await keeps the captured
                 // context, so the property updates and cursor reset below resume on the calling UI
-                // thread.
-                var result = await Task<Models.Interfaces.SetSettingResult>.Run(
-                    () =>
-                        this._userActions.SetApplicationSetting<bool>(this.ApplicationKey, type, value));
+                // thread. A call that throws counts as a failed write.
+                Models.Interfaces.SetSettingResult result;
+                try
+                {
+                    result = await Task<Models.Interfaces.SetSettingResult>.Run(
+                        () =>
+                            this._userActions.SetApplicationSetting<bool>(this.ApplicationKey, type, value));
+                }
+                catch (Exception)
+                {
+                    result = Models.Interfaces.SetSettingResult.Failure;
+                }
 
                 if (result == Models.Interfaces.SetSettingResult.Success)
                 {
@@ -246,17 +254,25 @@ namespace ApplicationOptimization.ViewModels
         }
         /// <summary>
         /// This writes the value directly. It does not check for an unchanged value, change the
-        /// cursor, update properties or notify the user, so the caller must handle the result.
+        /// cursor, update properties or notify the user, so the caller must handle the result. A
+        /// write that throws returns Failure, so a select-all run still ends.
         /// </summary>
         public async Task<Models.Interfaces.SetSettingResult> RunApplicationSettingAsync(bool value, Models.Interfaces.ApplicationSettingType type)
         {
             using (_dataModificationSection.Enter())
             {
-                var result = await Task<Models.Interfaces.SetSettingResult>.Run(
-                    () =>
-                        this._userActions.SetApplicationSetting<bool>(this.ApplicationKey, type, value));
+                try
+                {
+                    var result = await Task<Models.Interfaces.SetSettingResult>.Run(
+                        () =>
+                            this._userActions.SetApplicationSetting<bool>(this.ApplicationKey, type, value));
 
-                return result;
+                    return result;
+                }
+                catch (Exception)
+                {
+                    return Models.Interfaces.SetSettingResult.Failure;
+                }
             }
         }
         public async Task<Models.Interfaces.SetSettingResult> RunApplicationSettingAsync(int value, Models.Interfaces.ApplicationSettingType type)

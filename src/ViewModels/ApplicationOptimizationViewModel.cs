@@ -880,9 +880,11 @@ namespace ApplicationOptimization.ViewModels
                 _snapshotManager.UpdateSnapshot();
             }
 
-            // Notify user if any app failed to set.
+            // Notify user if any app failed to set. The apps that failed kept their selection,
+            // so AllSelected is worked out again from the rows.
             if (apoFailedApps.Count() > 0)
             {
+                CalculateAndSetAllSelectedValue();
                 _userMessaging.NotifyUser(Properties.Resources.ErrorTitle, Properties.Resources.ApoPolicyDisabled);
             }
 
@@ -931,7 +933,8 @@ namespace ApplicationOptimization.ViewModels
                     {
                         bool val = ((allSelected == true) ? (true) : (false));
                         // The set-all is started but not awaited. __AllSelected is updated right
-                        // away, before any application has reported a result.
+                        // away, before any application has reported a result; a run with
+                        // failures works it out again at its end.
                         // IsAllToggleProcessing is cleared at the end of
                         // SetAllApplicationSettingsAsync, not here.
                         this.SetAllApplicationSettingsAsync(val).ConfigureAwait(false);

@@ -105,11 +105,20 @@ namespace ApplicationOptimization.ViewModels
 			using (_dataModificationSection.Enter())
 			{
 				// The provider call runs off the UI thread; the continuation resumes on the UI
-				// context, so cursor and property changes stay on it.
-				var result = await Task.Run(() =>
+				// context, so cursor and property changes stay on it. A call that throws counts
+				// as a failed write.
+				SetSettingResult result;
+				try
 				{
-					return _userActions.SetApplicationSetting(ApplicationKey, type, value);
-				});
+					result = await Task.Run(() =>
+					{
+						return _userActions.SetApplicationSetting(ApplicationKey, type, value);
+					});
+				}
+				catch (Exception)
+				{
+					result = SetSettingResult.Failure;
+				}
 
 				if (result == SetSettingResult.Success)
 				{
@@ -125,8 +134,6 @@ namespace ApplicationOptimization.ViewModels
 					_userMessaging.NotifyUser("Error", $"Failed to set values for {this.ApplicationName}");
 				}
 
-				// Cursor is reset only after the call returns; an exception from the provider
-				// skips this line.
 				Mouse.OverrideCursor = null;
 
 				return result;

@@ -367,6 +367,9 @@ namespace ApplicationOptimization.ViewModels
                     {
                         _traceAgentConsentEnabled = null;
                     }
+
+                    // The checkbox still shows the rejected value, so it is told to read it again.
+                    OnPropertyChanged(nameof(TraceAgentConsentEnabled));
                 }
                 else
                 {

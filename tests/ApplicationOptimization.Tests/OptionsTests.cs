@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using ApplicationOptimization.Models;
 using ApplicationOptimization.Models.Interfaces;
 using ApplicationOptimization.ViewModels;
+using ApplicationOptimization.ViewModels.Common;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -54,6 +57,23 @@ public class OptionsTests
         Assert.Null(absent.TraceAgentConsentEnabled);
         Assert.Equal(Properties.Resources.CouldNotConnectToTraceAgent, absent.TooltipText);
         Assert.False(absent.ConsentChangedCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public void RefusedConsentChangeShowsTheAgentsConsentAgain()
+    {
+        var app = new StubApp(StubApp.Sample + "\n\nCanSetTraceAgentConsent\nfalse\n");
+        var options = Options(app, app.Consent);
+        options.TraceAgentConsentEnabled = false;
+        var changed = new List<string>();
+        options.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+        // The command hands this to ExclusiveExecutor, which runs it on WPF's dispatcher.
+        typeof(OptionsViewModel).GetMethod("DoConsentChange", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(options, new object[] { new ExclusiveExecutor() });
+
+        Assert.True(options.TraceAgentConsentEnabled);
+        Assert.Contains(nameof(OptionsViewModel.TraceAgentConsentEnabled), changed);
     }
 
     [Fact]

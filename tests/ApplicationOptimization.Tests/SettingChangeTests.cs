@@ -1,9 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using ApplicationOptimization.Models;
 using ApplicationOptimization.Models.Interfaces;
 using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ApplicationOptimization.Tests;
@@ -26,6 +30,32 @@ public class SettingChangeTests
     }
 
     [Fact]
+    public void LegacyProviderTakesTheApoSwitchUnderEnabled()
+    {
+        // The provider's constructor cannot run where WPF is absent, so the wrapper is joined to
+        // the Ipf stand-in by hand, in the state a legacy provider leaves it in.
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        string feature = (string)typeof(ProviderWrapper).GetField("PROVIDER_PATH", flags)!.GetValue(null);
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, new JObject { { "Platform", new JObject { { "Features", new JObject { { feature.Split('.').Last(), JObject.Parse(
+            """{ "Status": "Online", "OptimizedApps": { "notepad*exe": { "DisplayName": "Notepad", "Preapproved": true, "Enabled": false } } }""") } } } } } }.ToString());
+        System.Environment.SetEnvironmentVariable(Ipf.ClientApiJson.FileVariable, file);
+        using var ipf = new Ipf.ClientApiJson();
+        var data = new DataModel(NullLogger<DataModel>.Instance);
+        data.UpdateAllSettings(new() { { "notepad.exe", new() { { ApplicationSettingType.ApoEnabled, false } } } }, null, ConnectionStatus.Online);
+        var provider = (ProviderWrapper)RuntimeHelpers.GetUninitializedObject(typeof(ProviderWrapper));
+        foreach (var (name, value) in new (string, object)[] { ("_log", NullLogger<ProviderWrapper>.Instance), ("_ipf", ipf), ("_dataModel", data), ("legacyDTT", true) })
+        {
+            typeof(ProviderWrapper).GetField(name, flags)!.SetValue(provider, value);
+        }
+
+        Assert.Equal(SetSettingResult.Success, new UserActionModel(provider, NullLogger<UserActionModel>.Instance).SetApplicationSetting("notepad.exe", ApplicationSettingType.ApoEnabled, true));
+        Assert.True(data.GetApplicationSetting<bool>("notepad.exe", ApplicationSettingType.ApoEnabled));
+        Assert.Contains("\"Enabled\": true", File.ReadAllText(file));
+        File.Delete(file);
+    }
+
+    [Fact]
     public void RefusedChangesLeaveTheModelAsItWas()
     {
         var app = new StubApp();
@@ -39,6 +69,15 @@ public class SettingChangeTests
         Assert.Equal(SetSettingResult.Failure, offline.Actions.SetGlobalSetting(GlobalSettingType.Enabled, false));
         Assert.True(offline.Data.GetApplicationSetting<bool>("Ashes", ApplicationSettingType.ApoEnabled));
         Assert.True(offline.Data.GetGlobalSetting<bool>(GlobalSettingType.Enabled));
+
+        // A provider that could not connect holds no handle. Its constructor cannot run where WPF
+        // is absent, so the wrapper is made without it.
+        var unconnected = (ProviderWrapper)RuntimeHelpers.GetUninitializedObject(typeof(ProviderWrapper));
+        typeof(ProviderWrapper).GetField("_log", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(unconnected, NullLogger<ProviderWrapper>.Instance);
+        var actions = new UserActionModel(unconnected, NullLogger<UserActionModel>.Instance);
+        Assert.Equal(SetSettingResult.Failure, actions.SetApplicationSetting("Ashes", ApplicationSettingType.ApoEnabled, false));
+        Assert.Equal(ConnectionStatus.Offline, unconnected.Status);
+        Assert.True(unconnected.FailedToConnectToIpf);
     }
 
     [Fact]

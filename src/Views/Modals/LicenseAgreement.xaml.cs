@@ -25,8 +25,8 @@ public partial class LicenseAgreement : Window
                 LicenseBox.Selection.Load(vm.LicenseStream, System.Windows.DataFormats.Rtf);
 
                 // The RTF carries its own colors; recoloring all text with the theme brush keeps
-                // it readable. FindResource throws if the key is missing.
-                if (FindResource("TextBrush") is System.Windows.Media.Brush textBrush)
+                // it readable. A theme without the key leaves the RTF's own colors.
+                if (TryFindResource("TextBrush") is System.Windows.Media.Brush textBrush)
                 {
                     System.Windows.Documents.TextRange textRange = new(LicenseBox.Document.ContentStart, LicenseBox.Document.ContentEnd);
                     textRange.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, textBrush);
