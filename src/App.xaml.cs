@@ -125,9 +125,9 @@ public partial class App : Application
         // 2. The user may be trying to stub this app via the command line while an existing
         //    session exists.
         // In either case, closing this instance startup is desired.
-        if (!AppMutex.TakeMutex("APO-7779BAFA-7691-4A14-8EF1-ACDEBD0DED69"))
+        if (!AppMutex.TakeMutex(AppMutex.RUN_MUTEX))
         {
-            AppMutex.ReleaseMutex("APO-7779BAFA-7691-4A14-8EF1-ACDEBD0DED69");
+            AppMutex.ReleaseMutex(AppMutex.RUN_MUTEX);
 
             // If a crash was detected, send the notification to the existing instance
             if (!string.IsNullOrEmpty(crashDetected))
@@ -143,13 +143,13 @@ public partial class App : Application
             }
 
             // Normal multiple instance handling for non-crash scenarios
-            if (AppMutex.TakeMutex("APO-20103874-E8F9-4B7E-8AD6-176E00DCD181"))
+            if (AppMutex.TakeMutex(AppMutex.ALREADY_RUNNING_MUTEX))
             {
                 MessageBox.Show(ApplicationOptimization.Properties.Resources.AlreadyRunningMessage, ApplicationOptimization.Properties.Resources.ErrorTitle);
                 AppMutex.BringExistingProcessToFront();
             }
 
-            AppMutex.ReleaseMutex("APO-20103874-E8F9-4B7E-8AD6-176E00DCD181");
+            AppMutex.ReleaseMutex(AppMutex.ALREADY_RUNNING_MUTEX);
             Shutdown();
             return;
         }
