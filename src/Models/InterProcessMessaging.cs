@@ -213,7 +213,7 @@ namespace ApplicationOptimization.Models
                     var sig = Convert.ToBase64String(hmac.ComputeHash(data));
                     // The receiver splits on the first '|', so a name containing '|' would be cut
                     // short and fail validation.
-                    return executableName + '|' + sig;
+                    return executableName + TOKEN_DELIMITER + sig;
                 }
             }
             catch
@@ -429,7 +429,7 @@ namespace ApplicationOptimization.Models
 
                 // Splits at the first '|' only, so any further '|' stays inside the token and
                 // makes its Base64 decoding fail.
-                var parts = payload.Split(new[] { '|' }, 2);
+                var parts = payload.Split(new[] { TOKEN_DELIMITER }, 2);
                 if (parts.Length == 2)
                 {
                     executableName = parts[0];
