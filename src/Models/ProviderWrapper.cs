@@ -218,11 +218,10 @@ namespace ApplicationOptimization.Models
                 // apoSupported stays true, so every legacy application is kept.
                 if (apoSupported || ibtSupported)
                 {
-                    String keyCopy = key;
                     // Turns the provider key back into the data model key, so "notepad*exe"
                     // becomes "notepad.exe". SetApplicationSetting applies the reverse mapping
                     // before writing.
-                    keyCopy = key.Replace("*", ".");
+                    String keyCopy = key.Replace("*", ".");
                     appSettings[keyCopy] = new Dictionary<ApplicationSettingType, object>()
                     {
                         { ApplicationSettingType.DisplayName, displayName.ToString() },
@@ -448,9 +447,8 @@ namespace ApplicationOptimization.Models
             bool returnValue = false;
             SetSettingResult result;
 
-            string keyCopy = applicationKey;
             //IPF replaces all the '.' characters with '*' when sending to CLASSIC, so we are doing the opposite before updating the JSON config file.
-            keyCopy = keyCopy.Replace(".", "*");
+            string keyCopy = applicationKey.Replace(".", "*");
             
             string appPath = PROVIDER_PATH + "." + OPTIMIZED_APPS_SECTION_NAME + "." + keyCopy;
 
@@ -476,8 +474,8 @@ namespace ApplicationOptimization.Models
                         if (legacyDTT.GetValueOrDefault())
                         {
                             //override the variables for ApoEnabled as 'Enabled'
-                            string SettingypePropertyOverride = "Enabled";
-                            string pathOverride = PROVIDER_PATH + "." + OPTIMIZED_APPS_SECTION_NAME + "." + keyCopy + "." + SettingypePropertyOverride;
+                            string settingTypePropertyOverride = "Enabled";
+                            string pathOverride = PROVIDER_PATH + "." + OPTIMIZED_APPS_SECTION_NAME + "." + keyCopy + "." + settingTypePropertyOverride;
                             result = SetSettingBool(pathOverride, value, out returnValue);
                         }
                         else
