@@ -35,7 +35,7 @@ namespace ApplicationOptimization.Models
 			ConnectionStatus = ConnectionStatus.Online;
 			// Values for list keys append, so one block can list many entries; scalar keys keep
 			// the last value read.
-			Dictionary<string, Action<string>> dictionary = new Dictionary<string, Action<string>>
+			Dictionary<string, Action<string>> valueMapping = new Dictionary<string, Action<string>>
 			{
 				{ "AppDisables", (x) => _appDisables.Add(x) },
 				{ "AppEnableFailures", (x) => _appEnableFailures.Add(x) },
@@ -76,7 +76,7 @@ namespace ApplicationOptimization.Models
 					{
 						// An unknown key leaves assignment null, so its values are each looked up
 						// as keys and ignored unless one matches.
-						dictionary.TryGetValue(line, out assignment);
+						valueMapping.TryGetValue(line, out assignment);
 						continue;
 					}
 				}

@@ -42,14 +42,14 @@ namespace ApplicationOptimization.Models
             ConnectionStatus = ConnectionStatus.Online;
             // Maps each block header in the stub file to the action applied to every value line
             // under it. Headers match exactly, after trimming and with case kept.
-            Dictionary<string, Action<string>> _valueMapping = new Dictionary<string, Action<string>>() {
+            Dictionary<string, Action<string>> valueMapping = new Dictionary<string, Action<string>>() {
                 { "AppDisables", x => { _appDisables.Add(x); } },
                 { "AppEnableFailures", x => { _appEnableFailures.Add(x); } },
-                { "GlobalFailures", x => { _globalFailures.Add((GlobalSettingType)GlobalSettingType.Parse(typeof(GlobalSettingType), x)); } },
+                { "GlobalFailures", x => { _globalFailures.Add((GlobalSettingType)Enum.Parse(typeof(GlobalSettingType), x)); } },
                 { "ConnectionStatus", x => {
                         // "Success" and "Failed" are aliases for Online and Offline. Any other
                         // text must parse as a ConnectionStatus name, or the constructor throws.
-                        ConnectionStatus  = (x == "Success") ? ConnectionStatus.Online : (x == "Failed") ? ConnectionStatus.Offline : (ConnectionStatus)ConnectionStatus.Parse(typeof(ConnectionStatus), x);
+                        ConnectionStatus  = (x == "Success") ? ConnectionStatus.Online : (x == "Failed") ? ConnectionStatus.Offline : (ConnectionStatus)Enum.Parse(typeof(ConnectionStatus), x);
                     }
                 },
                 { "GlobalEnabled", x => { GlobalSettings[GlobalSettingType.Enabled] = (Boolean.Parse(x)); } },
@@ -72,7 +72,7 @@ namespace ApplicationOptimization.Models
             if (File.Exists(stubFile))
             {
                 string[] lines = File.ReadAllLines(stubFile);
-                Action<string>? _currentMapping = null;
+                Action<string>? currentMapping = null;
                 foreach(string l in lines.Select(l => l.Trim()))
                 {
                     // Comment lines are skipped without ending the current block, so they may sit
@@ -85,25 +85,25 @@ namespace ApplicationOptimization.Models
                     // Blank line ends a block
                     if(l.Length == 0)
                     {
-                        _currentMapping = null;
+                        currentMapping = null;
                         continue;
                     }
 
                     // If we're in a block look for values to add
-                    if(_currentMapping != null)
+                    if(currentMapping != null)
                     {
                         // Each value line goes through its block's action one at a time. List
                         // blocks collect every line, while scalar blocks keep only the last line.
                         // For example, "MockDelay" followed by "10" and then "20" leaves MockDelay
                         // at 20.
-                        _currentMapping(l);
+                        currentMapping(l);
                     }
                     // Otherwise look for something to start a block
                     else
                     {
-                        // An unknown header leaves _currentMapping null, so every line after it is
+                        // An unknown header leaves currentMapping null, so every line after it is
                         // read as a possible header until the next blank line.
-                        _valueMapping.TryGetValue(l, out _currentMapping);
+                        valueMapping.TryGetValue(l, out currentMapping);
                     }
                 }
             }
