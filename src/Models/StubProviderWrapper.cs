@@ -25,7 +25,7 @@ namespace ApplicationOptimization.Models
         /// Keeps a reference to the running toggler task. It is not awaited or cancelled anywhere
         /// shown.
         /// </summary>
-        private Task _togglerThread;
+        private Task _togglerTask;
 
         public StubProviderWrapper(IUpdateableDataModel dataModel, StubSettings settings, ILogger<StubProviderWrapper> logger)
         {
@@ -472,7 +472,7 @@ namespace ApplicationOptimization.Models
                 // The task is started but not awaited. It loops with no exit, so it runs for as
                 // long as the process does. A value of zero or less means the status never changes
                 // after construction.
-                _togglerThread = ToggleConnectionStatusAsync(settings.ConnectionStatusToggle);
+                _togglerTask = ToggleConnectionStatusAsync(settings.ConnectionStatusToggle);
             }
             // An empty handler keeps the event non-null, so raising it needs no null check even
             // with no subscribers.
