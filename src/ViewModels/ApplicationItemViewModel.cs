@@ -204,7 +204,7 @@ namespace ApplicationOptimization.ViewModels
                 Models.Interfaces.SetSettingResult result;
                 try
                 {
-                    result = await Task<Models.Interfaces.SetSettingResult>.Run(
+                    result = await Task.Run(
                         () =>
                             this._userActions.SetApplicationSetting<bool>(this.ApplicationKey, type, value));
                 }
@@ -263,7 +263,7 @@ namespace ApplicationOptimization.ViewModels
             {
                 try
                 {
-                    var result = await Task<Models.Interfaces.SetSettingResult>.Run(
+                    var result = await Task.Run(
                         () =>
                             this._userActions.SetApplicationSetting<bool>(this.ApplicationKey, type, value));
 
@@ -279,7 +279,7 @@ namespace ApplicationOptimization.ViewModels
         {
             using (_dataModificationSection.Enter())
             {
-                var result = await Task<Models.Interfaces.SetSettingResult>.Run(
+                var result = await Task.Run(
                     () =>
                         this._userActions.SetApplicationSetting<int>(this.ApplicationKey, type, value));
 
