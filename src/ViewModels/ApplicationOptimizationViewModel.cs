@@ -931,13 +931,12 @@ namespace ApplicationOptimization.ViewModels
                     this.IsAllToggleProcessing = true;
                     if (allSelected != null)
                     {
-                        bool val = ((allSelected == true) ? (true) : (false));
                         // The set-all is started but not awaited. __AllSelected is updated right
                         // away, before any application has reported a result; a run with
                         // failures works it out again at its end.
                         // IsAllToggleProcessing is cleared at the end of
                         // SetAllApplicationSettingsAsync, not here.
-                        this.SetAllApplicationSettingsAsync(val).ConfigureAwait(false);
+                        this.SetAllApplicationSettingsAsync(allSelected.Value).ConfigureAwait(false);
                         this.__AllSelected = allSelected;
                     }
                     else
