@@ -76,8 +76,8 @@ public partial class TraceAgentConsentDialog : Window
 
     private static IEnumerable<System.Windows.Documents.Hyperlink> FindHyperlinks(System.Windows.Documents.FlowDocument document)
     {
-        foreach (System.Windows.Documents.Hyperlink Hyperlink in FindHyperlinksInBlocks(document.Blocks))
-            yield return Hyperlink;
+        foreach (System.Windows.Documents.Hyperlink hyperlink in FindHyperlinksInBlocks(document.Blocks))
+            yield return hyperlink;
     }
 
     /// <summary>
