@@ -5,7 +5,7 @@ using ApplicationOptimization.Properties;
 
 namespace ApplicationOptimization.Views.Modals
 {
-    public partial class ErrorNotification : Window, System.Windows.Markup.IComponentConnector
+    public partial class ErrorNotification : Window
     {
 
         /// <summary>
