@@ -6,7 +6,7 @@ namespace ApplicationOptimization.Models
 {
 
     /// <summary>
-    /// UsereActionModel instance
+    /// UserActionModel instance
     /// </summary>
     public class UserActionModel : IUserActionModel
     {
