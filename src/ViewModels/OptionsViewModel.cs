@@ -341,14 +341,14 @@ namespace ApplicationOptimization.ViewModels
                 bool newConsent = _traceAgentConsentEnabled.Value;
                 _logger.LogInformation("User changed Trace Agent consent to: {Consent}", newConsent);
 
-                var sw = DateTime.UtcNow;
+                var startTime = DateTime.UtcNow;
 
                 var errorCode = _consentService.UpdateConsent(
                     newConsent,
                     "00000000-0000-0000-0000-000000000000",
                     newConsent);
 
-                var elapsed = (DateTime.UtcNow - sw).TotalMilliseconds;
+                var elapsed = (DateTime.UtcNow - startTime).TotalMilliseconds;
                 _logger.LogDebug("UpdateConsent call took {Duration}ms", elapsed);
 
                 if (errorCode != BtSdkErrorCode.Success)
